@@ -193,6 +193,11 @@ namespace DaldaTor
                 // Passing false means the certificate chain is also validated, not just the
                 // signature bytes.
                 signedCms.CheckSignature(new X509Certificate2Collection(publicCert), false);
+                // CheckSignature uses the certificate embedded in the signature, so each signer
+                // must also be publicCert itself.
+                foreach (SignerInfo signer in signedCms.SignerInfos)
+                    if (signer.Certificate != null && !signer.Certificate.RawData.AsSpan().SequenceEqual(publicCert.RawData))
+                        return false;
                 decodedMessage = signedCms.ContentInfo.Content;
                 return true;
             }

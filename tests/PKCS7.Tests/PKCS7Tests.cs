@@ -87,6 +87,7 @@ namespace DaldaTor.Tests
         public void VerifyMessageNeedsValidSignatureAndTrustedCert()
         {
             MakeCert();
+            MakeCert("other");
             X509Certificate2 cert = Public();
             byte[] signature = pkcs7.signMessage(data, Private());
             Assert.False(pkcs7.verifyMessage(signature, cert, out byte[] content));
@@ -100,6 +101,7 @@ namespace DaldaTor.Tests
             {
                 Assert.True(pkcs7.verifyMessage(signature, cert, out content));
                 Assert.Equal(data, content);
+                Assert.False(pkcs7.verifyMessage(signature, Public("other"), out content));
                 signature[signature.Length - 1] ^= 1;
                 Assert.False(pkcs7.verifyMessage(signature, cert, out content));
                 Assert.Null(content);
