@@ -54,7 +54,9 @@ namespace DaldaTor
             }
             catch (Exception) { }
             return myCert;
-        }        /// <summary>
+        }
+
+        /// <summary>
         /// Encrypts a message with a PKCS#7 envelope
         /// </summary>
         /// <param name="msg">array to encrypt</param>
