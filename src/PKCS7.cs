@@ -50,7 +50,7 @@ namespace DaldaTor
             {
                 // The string is turned into UTF-8 bytes and handed to the certificate constructor,
                 // which accepts both DER and PEM-style text. Any parse failure gives null.
-                myCert = new X509Certificate2(ASCIIEncoding.UTF8.GetBytes(base64String));
+                myCert = new X509Certificate2(Encoding.UTF8.GetBytes(base64String));
             }
             catch (Exception) { }
             return myCert;
@@ -116,7 +116,7 @@ namespace DaldaTor
 
                 cmsMessageDecrypt.Decrypt(cmsMessageDecrypt.RecipientInfos[0], new X509Certificate2Collection(privateCert));
                 //guardamos el mensaje
-                return (cmsMessageDecrypt.ContentInfo.Content);
+                return cmsMessageDecrypt.ContentInfo.Content;
 
             }
             catch (Exception) { }
@@ -139,7 +139,7 @@ namespace DaldaTor
 
                 cmsMessageDecrypt.Decrypt(cmsMessageDecrypt.RecipientInfos[0], new X509Certificate2Collection(privateCert));
                 //guardamos el mensaje
-                return ASCIIEncoding.UTF8.GetString(cmsMessageDecrypt.ContentInfo.Content);
+                return Encoding.UTF8.GetString(cmsMessageDecrypt.ContentInfo.Content);
 
             }
             catch (Exception exc) { return exc.ToString(); }
@@ -163,7 +163,7 @@ namespace DaldaTor
                 SignedCms signedCms = new SignedCms(contentInfo);
                 // The signer must carry an accessible private key, or ComputeSignature fails and
                 // null is returned.
-                CmsSigner cmsSigner = new System.Security.Cryptography.Pkcs.CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, privateCert);
+                CmsSigner cmsSigner = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, privateCert);
 
                 signedCms.ComputeSignature(cmsSigner);
 
@@ -219,7 +219,7 @@ namespace DaldaTor
             signedCms.Decode(signature);
             // A detached signature carries no content, so there would be nothing to return here.
             if (signedCms.Detached)
-                throw new System.InvalidOperationException("Cannot extract enveloped content from a detached signature.");
+                throw new InvalidOperationException("Cannot extract enveloped content from a detached signature.");
             return signedCms.ContentInfo.Content;
         }
     }
